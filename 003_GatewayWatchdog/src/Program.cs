@@ -1,0 +1,104 @@
+using log4net;
+using log4net.Config;
+using System;
+using System.Configuration.Install;
+using System.Reflection;
+using System.ServiceProcess;
+using System.Threading;
+using Watchdog.Common;
+
+namespace GatewayWatchdog
+{
+#pragma warning disable CA1852
+    internal sealed class Program : ServiceBase
+#pragma warning restore CA1852
+    {
+        private static readonly ILog Log = LogManager.GetLogger(typeof(Program));
+        private Thread _t;
+
+        public Program()
+        {
+            ServiceName = "Velletia Watchdog";
+            // Windows EventLog Source to which the service writes.
+            // This will be "Application" by default, but services should
+            // create their own custom logs.
+            EventLog.Log = "Application";
+            CanHandlePowerEvent = true;
+            CanHandleSessionChangeEvent = true;
+            CanPauseAndContinue = false;
+            CanShutdown = true;
+            CanStop = true;
+        }
+
+        private static void Main(string[] args)
+        {
+            // Logging is configured first so failures in configuration or install steps below can
+            // be logged.
+            XmlConfigurator.Configure();
+            WatchdogConfig.Initialize();
+            var version = Environment.OSVersion;
+            // This replaces the process default protocol set for all later network calls with TLS
+            // 1.2 alone.
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
+
+            // Arguments are concatenated, so only a single exact flag matches; any other input,
+            // including no arguments, falls through to running as a service.
+            switch (string.Concat(args))
+            {
+                case "--install":
+                    try
+                    {
+                        // Install failures are only logged, never rethrown, so the process exits
+                        // normally either way.
+                        ManagedInstallerClass.InstallHelper(new string[] { Assembly.GetExecutingAssembly().Location });
+                    }
+                    catch (Exception e)
+                    {
+                        Log.ErrorFormat("Main(): Installation of the GatewayWatchdog service failed.{0}{1}", Environment.NewLine, e);
+                    }
+
+                    break;
+
+                case "--uninstall":
+                    try
+                    {
+                        ManagedInstallerClass.InstallHelper(new string[] { "/u", Assembly.GetExecutingAssembly().Location });
+                    }
+                    catch (Exception e)
+                    {
+                        Log.ErrorFormat("Main(): Uninstallation of the GatewayWatchdog service failed.{0}{1}", Environment.NewLine, e);
+                    }
+
+                    break;
+
+                case "--foreground":
+                    // Foreground mode calls Start on the main thread, so Main returns only when
+                    // Start does.
+                    var s = new Service();
+                    s.Start();
+                    break;
+
+                default:
+                    ServiceBase[] servicesToRun = { new Program() };
+                    Run(servicesToRun);
+                    break;
+            }
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            var s = new Service();
+            // Service.Start runs on its own thread so OnStart returns promptly to the service
+            // control manager.
+            _t = new Thread(s.Start);
+            _t.Start();
+        }
+
+        protected override void OnStop()
+        {
+            // Stopping relies on aborting the worker thread, so Service gets no other stop signal
+            // from here.
+            _t.Abort();
+        }
+    }
+}

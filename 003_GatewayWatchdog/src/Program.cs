@@ -1,5 +1,10 @@
 using log4net;
 using log4net.Config;
+using CreateGateway;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using System;
 using System.Configuration.Install;
 using System.Reflection;
@@ -14,6 +19,7 @@ namespace GatewayWatchdog
 #pragma warning restore CA1852
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(Program));
+        private static IHost _host;
         private Thread _t;
 
         public Program()
@@ -35,7 +41,25 @@ namespace GatewayWatchdog
             // Logging is configured first so failures in configuration or install steps below can
             // be logged.
             XmlConfigurator.Configure();
-            WatchdogConfig.Initialize();
+            _host = new HostBuilder()
+                .ConfigureAppConfiguration((context, configurationBuilder) =>
+                {
+                    configurationBuilder.SetBasePath(context.HostingEnvironment.ContentRootPath);
+                    configurationBuilder.AddJsonFile("appsettings.json", optional: false);
+                })
+                .ConfigureServices((context, services) =>
+                {
+                    services.Configure<Settings>(context.Configuration);
+                    services.AddSingleton<ISettingsService, SettingsService>();
+                    services.AddSingleton<Service>();
+                })
+                .ConfigureLogging((context, logger) =>
+                {
+                    // Shares the log4net configuration that XmlConfigurator read above.
+                    logger.AddLog4Net(new Log4NetProviderOptions { ExternalConfigurationSetup = true });
+                })
+                .Build();
+            WatchdogConfig.Initialize(_host.Services.GetRequiredService<ILogger<Program>>());
             var version = Environment.OSVersion;
             // This replaces the process default protocol set for all later network calls with TLS
             // 1.2 alone.
@@ -74,8 +98,8 @@ namespace GatewayWatchdog
                 case "--foreground":
                     // Foreground mode calls Start on the main thread, so Main returns only when
                     // Start does.
-                    var s = new Service();
-                    s.Start();
+                    var s = _host.Services.GetRequiredService<Service>();
+                    s.StartAsync(CancellationToken.None);
                     break;
 
                 default:
@@ -87,10 +111,10 @@ namespace GatewayWatchdog
 
         protected override void OnStart(string[] args)
         {
-            var s = new Service();
+            var s = _host.Services.GetRequiredService<Service>();
             // Service.Start runs on its own thread so OnStart returns promptly to the service
             // control manager.
-            _t = new Thread(s.Start);
+            _t = new Thread(() => s.StartAsync(CancellationToken.None));
             _t.Start();
         }
 

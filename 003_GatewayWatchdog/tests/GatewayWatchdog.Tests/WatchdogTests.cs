@@ -69,7 +69,7 @@ namespace GatewayWatchdog.Tests
         public void UninstallRunsTheUninstallerDeletesSetupDirAndReports()
         {
             var setupDir = Directory.CreateDirectory(Path.Combine(Paths.Gateway, "uninstalled")).FullName;
-            File.Copy(Paths.Installer, Path.Combine(setupDir, "unins.exe"));
+            File.Copy(Paths.Installer, Path.Combine(setupDir, "unins.exe"), true);
             Cloud.App = new Configs { application_name = "App", setup_dir = "uninstalled", uninstall_cmd = "unins.exe", uninstall_args = "/quiet", version = "1.0", actions = new List<string> { "Uninstall" } };
 
             RunService(() => Cloud.Seen("POST").Length > 0);
@@ -108,7 +108,7 @@ namespace GatewayWatchdog.Tests
             Directory.CreateDirectory(Path.Combine(old, "bin"));
             File.WriteAllText(Path.Combine(old, "logs", "watchdog.log"), "");
             File.WriteAllText(Path.Combine(old, "bin", "app.dll"), "");
-            File.Copy(Paths.Installer, Path.Combine(old, "unins000.exe"));
+            File.Copy(Paths.Installer, Path.Combine(old, "unins000.exe"), true);
             var other = Directory.CreateDirectory(Path.Combine(watchdog, "..", "other")).FullName;
             File.WriteAllText(Path.Combine(other, "keep.txt"), "");
 

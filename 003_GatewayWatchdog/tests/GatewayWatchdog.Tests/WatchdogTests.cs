@@ -6,8 +6,6 @@ using System.Configuration.Install;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading;

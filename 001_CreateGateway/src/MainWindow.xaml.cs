@@ -268,6 +268,10 @@ namespace CreateGateway
                     {
                         valid = await Validate();
                     }
+                    else
+                    {
+                        _serialNumber = string.Empty;
+                    }
                     save = valid;
                 }
                 if (save)
@@ -494,28 +498,24 @@ namespace CreateGateway
         private void OnStartActionActivated(object? sender, ExecutedRoutedEventArgs? e) 
         {
             _control.StartService(ServiceName, Timeout);
-            // Blocks the UI thread, polling every 5 s, until the service reports Running.
-            while (_control.ServiceStatus(ServiceName) != "Running")
+            // Blocks the UI thread, polling every 5 s for at most Timeout, until the service
+            // reports Running; the buttons then follow the status it reports.
+            for (int waited = 0; waited < Timeout && _control.ServiceStatus(ServiceName) != "Running"; waited += 5000)
             {
                 Thread.Sleep(5000);
             }
-            menuStart.IsEnabled = false;
-            buttonStart.IsEnabled = false;
-            menuStop.IsEnabled = true;
-            buttonStop.IsEnabled = true;
+            ServiceButtonStatus();
         }
         private void OnStopActionActivated(object? sender, ExecutedRoutedEventArgs? e)
         {
             _control.StopService(ServiceName, Timeout);
-            // Blocks the UI thread, polling every 5 s, until the service reports Stopped.
-            while (_control.ServiceStatus(ServiceName) != "Stopped")
+            // Blocks the UI thread, polling every 5 s for at most Timeout, until the service
+            // reports Stopped; the buttons then follow the status it reports.
+            for (int waited = 0; waited < Timeout && _control.ServiceStatus(ServiceName) != "Stopped"; waited += 5000)
             {
                 Thread.Sleep(5000);
             }
-            menuStart.IsEnabled = true;
-            buttonStart.IsEnabled = true;
-            menuStop.IsEnabled = false;
-            buttonStop.IsEnabled = false;
+            ServiceButtonStatus();
         }
         private void OnUndoActionActivated(object? sender, ExecutedRoutedEventArgs? e)
         {

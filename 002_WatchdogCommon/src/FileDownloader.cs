@@ -58,7 +58,7 @@ public class FileDownloader
                 }
 
                 var requestPolicy = new RequestCachePolicy(RequestCacheLevel.Reload);
-                var client = WebWrappers.ClientCreate();
+                using var client = WebWrappers.ClientCreate();
                 client.CachePolicy = requestPolicy;
                 _logger.LogInformation(
                     $"Update(): Attempting to call DownloadFile with: {Environment.NewLine}updateURL [{_updateUrl}]{Environment.NewLine}downloadFullPath [{_downloadFullPath}]");
@@ -68,6 +68,7 @@ public class FileDownloader
         catch (Exception fileDownloadException)
         {
             _logger.LogError($"Update(): Error downloading updater: {Environment.NewLine}{fileDownloadException}");
+            _downloadFullPath = "";
         }
         return _downloadFullPath;
     }

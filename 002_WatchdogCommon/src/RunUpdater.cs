@@ -23,7 +23,7 @@ public class RunUpdater
         bool success = false;
         try
         {
-            var updateProcess = new Process
+            using var updateProcess = new Process
             {
                 StartInfo =
                 {
@@ -41,7 +41,10 @@ public class RunUpdater
             {
                 updateProcess.Kill();
             }
-            success = true;
+            else
+            {
+                success = updateProcess.ExitCode == 0;
+            }
         }
         catch (Exception eUpdate)
         {

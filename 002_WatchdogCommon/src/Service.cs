@@ -24,6 +24,9 @@ public class Service : BackgroundService
 
     protected override async Task ExecuteAsync(CancellationToken stopToken)
     {
+        // Hands control back to the host at once; the loop below goes on on a pool thread.
+        await Task.Yield();
+
         // load from file
         WatchdogConfig.Initialize(_logger);
 
@@ -89,7 +92,7 @@ public class Service : BackgroundService
                 Environment.Exit(1);
             }
             
-            Thread.Sleep(r.Next(_settings.GetSleepMin(), _settings.GetSleepMax()));
+            await Task.Delay(r.Next(_settings.GetSleepMin(), _settings.GetSleepMax()), stopToken);
         }
     }
 
@@ -192,7 +195,7 @@ public class Service : BackgroundService
     {
         string args = $"delete \"{serviceName.Replace("\"", string.Empty)}\"";
         
-        var deleteProc = new Process
+        using var deleteProc = new Process
         {
             StartInfo =
             {
@@ -222,7 +225,7 @@ public class Service : BackgroundService
 
             _logger.LogInformation($"Running uninstaller: {uninstallerPath}");
 
-            var uninstallProc = new Process
+            using var uninstallProc = new Process
             {
                 StartInfo =
                 {
@@ -352,7 +355,7 @@ public class Service : BackgroundService
             var fileDownload = new FileDownloader(app.download_url!, app.setup_cmd!, _logger);
             string setupPath = fileDownload.Update();
 
-            StopServiceIfRunning(app.application_name!);
+            if (!setupPath.Equals("")) StopServiceIfRunning(app.application_name!);
             if (RunExe(setupPath, runningPath, app.setup_dir!, app.setup_args!, true))
             {
                 url = string.Format(_settings.GetActionUrl(), WatchdogConfig.GetGatewayInfo!.id);
@@ -410,9 +413,9 @@ public class Service : BackgroundService
                 var fileDownload = new FileDownloader(app.update_url!, app.update_cmd!, _logger);
                 string updatePath = fileDownload.Update();
 
-                StopServiceIfRunning(app.application_name!);
+                if (!updatePath.Equals("")) StopServiceIfRunning(app.application_name!);
                 if (RunExe(updatePath, runningPath, app.setup_dir!, app.update_args!, true))
-                    ReportStatus(app, "Upgraded", version);
+                    ReportStatus(app, "Upgraded", versionCheck.LocalVersion());
                 
                 // version could have changed from the update so let's retest
                 version = versionCheck.LocalVersion();
@@ -536,8 +539,10 @@ public class Service : BackgroundService
             ASCIIEncoding encoding = new ASCIIEncoding();
             byte[] bodyBytes = encoding.GetBytes(body);
             request.ContentLength = bodyBytes.Length;
-            Stream newStream = request.GetRequestStream();
-            newStream.Write(bodyBytes, 0, bodyBytes.Length);
+            using (Stream newStream = request.GetRequestStream())
+            {
+                newStream.Write(bodyBytes, 0, bodyBytes.Length);
+            }
             // Make the report
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
             {

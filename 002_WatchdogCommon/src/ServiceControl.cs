@@ -21,7 +21,7 @@ namespace Watchdog.Common
         {
             // A new controller per call means the status is read fresh rather than from a cached
             // handle.
-            ServiceController service = new ServiceController(serviceName);
+            using ServiceController service = new ServiceController(serviceName);
             try
             {
                 _logger.LogInformation($"StartService(): Starting service {serviceName}.");
@@ -42,7 +42,7 @@ namespace Watchdog.Common
 
         public bool StopService(string serviceName, int timeoutMilliseconds)
         {
-            ServiceController service = new ServiceController(serviceName);
+            using ServiceController service = new ServiceController(serviceName);
             try
             {
                 _logger.LogInformation($"StopService(): Stopping service {serviceName}.");
@@ -63,7 +63,7 @@ namespace Watchdog.Common
 
         public bool RestartService(string serviceName, int timeoutMilliseconds)
         {
-            ServiceController service = new ServiceController(serviceName);
+            using ServiceController service = new ServiceController(serviceName);
             try
             {
                 _logger.LogInformation($"RestartService(): Restarting service {serviceName}.");
@@ -95,7 +95,7 @@ namespace Watchdog.Common
 
         public string ServiceStatus(string serviceName)
         {
-            ServiceController service = new ServiceController(serviceName);
+            using ServiceController service = new ServiceController(serviceName);
             try
             {
                 // Reading Status throws for an unknown service name, which the catch maps to

@@ -27,7 +27,7 @@ namespace Watchdog.Common
 
         /// <summary>
         /// Fetches the application config from the cloud, falls back to the local watchdog.json
-        /// only when the request throws, then parses and saves whatever text was obtained.
+        /// only when the request throws, then parses the text obtained and saves it if it parsed.
         /// </summary>
         public static void Request(ILogger logger)
         {
@@ -111,12 +111,13 @@ namespace Watchdog.Common
             catch (Exception ex)
             {
                 logger.LogError($"Request(): Error converting cloud config into config object: {System.Environment.NewLine}{ex}");
+                json = string.Empty;
             }
 
             // Check if json should be saved...
             try
             {
-                // Runs even when parsing failed, so unparseable text still overwrites the local
+                // Text that failed to parse was cleared above, so it never overwrites the local
                 // backup.
                 if (json != string.Empty)
                 {

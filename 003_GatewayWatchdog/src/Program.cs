@@ -96,10 +96,11 @@ namespace GatewayWatchdog
                     break;
 
                 case "--foreground":
-                    // Foreground mode calls Start on the main thread, so Main returns only when
-                    // Start does.
+                    // Foreground mode waits on the main thread for the Service loop, so Main
+                    // returns only when the loop ends.
                     var s = _host.Services.GetRequiredService<Service>();
                     s.StartAsync(CancellationToken.None);
+                    s.ExecuteTask.Wait();
                     break;
 
                 default:
@@ -120,8 +121,8 @@ namespace GatewayWatchdog
 
         protected override void OnStop()
         {
-            // Stopping relies on aborting the worker thread, so Service gets no other stop signal
-            // from here.
+            // Signals the Service's stop token, which ends the loop at its wait between polls.
+            _host.Services.GetRequiredService<Service>().StopAsync(CancellationToken.None);
             _t.Abort();
         }
     }

@@ -144,10 +144,13 @@ namespace GatewayWatchdog.Tests
             sleep_max = 100
         };
 
-        /// <summary>Runs the watchdog loop, as Program does, until done() holds or 60 s pass.</summary>
+        /// <summary>
+        /// Runs the watchdog loop, as Program does, until done() holds or 60 s pass, then waits for
+        /// the loop to end.
+        /// </summary>
         protected void RunService(Func<bool> done)
         {
-            var service = new Service(new SettingsService(Options.Create(Settings(Cloud.Url))), Logger);
+            var service = NewService(Settings(Cloud.Url));
             using (var stop = new CancellationTokenSource())
             {
                 var thread = new Thread(() => service.StartAsync(stop.Token));
@@ -156,8 +159,11 @@ namespace GatewayWatchdog.Tests
                 while (!done() && watch.Elapsed < TimeSpan.FromSeconds(60)) Thread.Sleep(50);
                 stop.Cancel();
                 thread.Join();
+                service.StopAsync(CancellationToken.None).Wait();
             }
         }
+
+        internal Service NewService(Settings settings) => new Service(new SettingsService(Options.Create(settings)), Logger);
 
         public void Dispose() => Cloud.Dispose();
     }

@@ -9,6 +9,7 @@ using System.Linq;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Watchdog.Common;
 using Xunit;
 
@@ -138,7 +139,7 @@ namespace GatewayWatchdog.Tests
         }
 
         [Fact]
-        public void AFailedDownloadIsNotReportedAsAnAction()
+        public void AFailedDownloadOrInstallerIsNotReportedAsAnAction()
         {
             Cloud.App = new Configs { application_name = "App", download_url = Cloud.Url + "/files/missing.exe", setup_cmd = "missing.exe", setup_args = "", setup_dir = "app", actions = new List<string> { "Install" } };
 
@@ -146,6 +147,28 @@ namespace GatewayWatchdog.Tests
 
             Assert.Empty(Cloud.Seen("POST"));
             Assert.Equal("", Paths.RanText());
+
+            Cloud.App.download_url = Cloud.Url + "/files/setup.exe";
+            Cloud.App.setup_args = "/fail";
+            Cloud.Requests.Clear();
+            RunService(() => Cloud.Seen("PUT").Length > 0);
+
+            Assert.EndsWith("/fail" + Environment.NewLine, Paths.RanText());
+            Assert.Empty(Cloud.Seen("POST"));
+        }
+
+        [Fact]
+        public void StartReturnsToTheHostAndStopEndsTheWaitBetweenPolls()
+        {
+            var settings = Settings(Cloud.Url);
+            settings.sleep_min = settings.sleep_max = 60000;
+            var service = NewService(settings);
+
+            Assert.True(Task.Run(() => service.StartAsync(CancellationToken.None)).Wait(TimeSpan.FromSeconds(10)));
+            var watch = Stopwatch.StartNew();
+            while (Cloud.Seen("PUT").Length == 0 && watch.Elapsed < TimeSpan.FromSeconds(30)) Thread.Sleep(50);
+            Assert.True(service.StopAsync(CancellationToken.None).Wait(TimeSpan.FromSeconds(10)));
+            Assert.True(service.ExecuteTask.IsCanceled);
         }
 
         [Fact]

@@ -79,7 +79,7 @@ namespace GatewayWatchdog.Tests
                     var request = new Request { Method = line[0], Target = line[1], Auth = auth, Body = new string(body) };
                     lock (Requests) Requests.Add(request);
                     var (code, content) = Answer(request);
-                    Write(stream, Encoding.ASCII.GetBytes($"HTTP/1.1 {code} X\r\nContent-Length: {content.Length}\r\nConnection: close\r\n\r\n"));
+                    Write(stream, Encoding.ASCII.GetBytes($"HTTP/1.1 {code} X\r\nContent-Length: {content.Length}\r\n\r\n"));
                     Write(stream, content);
                 }
             }

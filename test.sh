@@ -3,7 +3,7 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build Gateway.slnx
-bin=003_GatewayWatchdog/tests/GatewayWatchdog.Tests/bin/gateway/watchdog/current/bin
+bin=GatewayWatchdog/tests/GatewayWatchdog.Tests/bin/gateway/watchdog/current/bin
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
 cp "$(command -v mono-sgen)" "$bin/"
 cd "$bin"

@@ -1,12 +1,8 @@
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.ComponentModel;
 using System.IO;
 using System.Net;
 using System.Net.Http.Headers;
-using System.Reflection.Emit;
-using System.Reflection.Metadata;
-using System.Security.RightsManagement;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Controls;
@@ -15,9 +11,7 @@ using System.Windows;
 using System;
 using System.Net.Http;
 using Watchdog.Common;
-using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Logging;
-using CreateGateway.Properties;
 
 namespace CreateGateway
 {

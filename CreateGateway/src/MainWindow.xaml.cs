@@ -37,10 +37,10 @@ namespace CreateGateway
         private ProxyWindow proxyDialog;
         public ISettingsService _settings;
         private static string Caption = "Create VelveRio Gateway";
-        private static System.Windows.Input.RoutedCommand ServiceStart = new System.Windows.Input.RoutedCommand();
-        private static System.Windows.Input.RoutedCommand ServiceStop = new System.Windows.Input.RoutedCommand();
-        private static System.Windows.Input.RoutedCommand Create = new System.Windows.Input.RoutedCommand();
-        private static System.Windows.Input.RoutedCommand ProxyWindow = new System.Windows.Input.RoutedCommand();
+        private static RoutedCommand ServiceStart = new RoutedCommand();
+        private static RoutedCommand ServiceStop = new RoutedCommand();
+        private static RoutedCommand Create = new RoutedCommand();
+        private static RoutedCommand Proxy = new RoutedCommand();
 
         public MainWindow(ISettingsService settings, ILogger<MainWindow> logger)
         {
@@ -63,7 +63,7 @@ namespace CreateGateway
             BindCustomCommands();
 
             // register for closing event to stop application in window mode without close button
-            this.Closing += new System.ComponentModel.CancelEventHandler(OnWindowClosing);
+            this.Closing += OnWindowClosing;
 
             // get node id
             WatchdogConfig.Initialize(_logger);
@@ -127,9 +127,9 @@ namespace CreateGateway
             this.CommandBindings.Add(cb);
             buttonCreate.Command = Create;
 
-            cb = new CommandBinding(ProxyWindow, OnProxyActionActivated);
+            cb = new CommandBinding(Proxy, OnProxyActionActivated);
             this.CommandBindings.Add(cb);
-            menuProxy.Command = ProxyWindow;
+            menuProxy.Command = Proxy;
         }
         /// <summary>
         /// Start is enabled only when the status is "Running" or "Stopped" as appropriate. Any
@@ -199,9 +199,8 @@ namespace CreateGateway
             catch (HttpRequestException exc)
             {
                 string message;
-                // StatusCode is null when no response arrived. GetValueOrDefault then yields 0,
-                // which falls to the error branch.
-                if ((int)exc.StatusCode.GetValueOrDefault() == 403)
+                // StatusCode is null when no response arrived, which falls to the error branch.
+                if (exc.StatusCode == HttpStatusCode.Forbidden)
                 {
                     message = "Serial Number is invalid";
                     _logger.LogWarning($"Validate(): {message}");
@@ -234,7 +233,7 @@ namespace CreateGateway
                 else
                 {
                     //  Validate it is a GUID
-                    Guid guid = new Guid(serialBox.Text);
+                    new Guid(serialBox.Text);
                 }
             }
             catch (ArgumentNullException)

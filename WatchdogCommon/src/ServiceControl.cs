@@ -69,18 +69,18 @@ namespace Watchdog.Common
                 _logger.LogInformation($"RestartService(): Restarting service {serviceName}.");
                 // Start time in ms, so one timeoutMilliseconds budget covers both the stop and the
                 // start phase.
-                int millisec1 = Environment.TickCount;
+                int startMillisec = Environment.TickCount;
                 TimeSpan timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds);
 
                 service.Stop();
                 service.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
 
                 // count the rest of the timeout
-                int millisec2 = Environment.TickCount;
+                int stoppedMillisec = Environment.TickCount;
                 // Example: a 30000 ms budget with a 12000 ms stop leaves 18000 ms for the start.
                 // If the stop used the whole budget this goes negative and TimeSpan waits throw,
                 // so the call reports false.
-                timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds - (millisec2 - millisec1));
+                timeout = TimeSpan.FromMilliseconds(timeoutMilliseconds - (stoppedMillisec - startMillisec));
 
                 service.Start();
                 service.WaitForStatus(ServiceControllerStatus.Running, timeout);
@@ -100,8 +100,7 @@ namespace Watchdog.Common
             {
                 // Reading Status throws for an unknown service name, which the catch maps to
                 // "Unknown".
-                var status = service.Status;
-                return status.ToString();
+                return service.Status.ToString();
             }
             catch (Exception ex)
             {

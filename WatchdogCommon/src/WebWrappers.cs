@@ -14,10 +14,9 @@ namespace Watchdog.Common
 
             // A port that is missing or not an integer skips the proxy entirely, even if an
             // address is given.
-            if (WatchdogConfig.GetGatewayInfo != null && !string.IsNullOrWhiteSpace(WatchdogConfig.GetGatewayInfo.proxy_address) && int.TryParse(WatchdogConfig.GetGatewayInfo.proxy_port, out int intValue))
+            if (WatchdogConfig.GetGatewayInfo != null && !string.IsNullOrWhiteSpace(WatchdogConfig.GetGatewayInfo.proxy_address) && int.TryParse(WatchdogConfig.GetGatewayInfo.proxy_port, out int port))
             {
-                var _proxy = new WebProxy(WatchdogConfig.GetGatewayInfo.proxy_address, intValue);
-                req.Proxy = _proxy;
+                req.Proxy = new WebProxy(WatchdogConfig.GetGatewayInfo.proxy_address, port);
             }
 
             return req;
@@ -27,10 +26,9 @@ namespace Watchdog.Common
         {
             var wc = new WebClient();
 
-            if (WatchdogConfig.GetGatewayInfo != null && !string.IsNullOrWhiteSpace(WatchdogConfig.GetGatewayInfo.proxy_address) && int.TryParse(WatchdogConfig.GetGatewayInfo.proxy_port, out int intValue))
+            if (WatchdogConfig.GetGatewayInfo != null && !string.IsNullOrWhiteSpace(WatchdogConfig.GetGatewayInfo.proxy_address) && int.TryParse(WatchdogConfig.GetGatewayInfo.proxy_port, out int port))
             {
-                var _proxy = new WebProxy(WatchdogConfig.GetGatewayInfo.proxy_address, intValue);
-                wc.Proxy = _proxy;
+                wc.Proxy = new WebProxy(WatchdogConfig.GetGatewayInfo.proxy_address, port);
             }
 
             return wc;

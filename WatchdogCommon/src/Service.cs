@@ -345,7 +345,7 @@ public class Service : BackgroundService
         string successMsg = $"Action Install for {app.application_name} completed and reported to the cloud successfully.";
         string failMsg = $"Action Install for {app.application_name} completed but failed to report to cloud, HTTP response";
         string errMsg = $"Error in sending update for Action Install for {app.application_name} to the cloud.";
-        string url, method, body;
+        string url, body;
         bool isInstaller = false;
 
         // attempt installation actions, hopefully only do once
@@ -360,8 +360,7 @@ public class Service : BackgroundService
             {
                 url = string.Format(_settings.GetActionUrl(), WatchdogConfig.GetGatewayInfo!.id);
                 body = $"_method=DELETE&application_name={app.application_name}&action=Install&version={app.version}";
-                method = "POST";
-                CallHome(url, body, method, successMsg, failMsg, errMsg);
+                CallHome(url, body, "POST", successMsg, failMsg, errMsg);
                 isInstaller = true;
             }
         }
@@ -391,8 +390,7 @@ public class Service : BackgroundService
                     $"Error in sending update for Action Uninstall for {app.application_name} to the cloud.";
                 url = string.Format(_settings.GetActionUrl(), WatchdogConfig.GetGatewayInfo!.id);
                 body = $"_method=DELETE&application_name={app.application_name}&action=Uninstall&version={app.version}";
-                method = "POST";
-                CallHome(url, body, method, successMsg, failMsg, errMsg);
+                CallHome(url, body, "POST", successMsg, failMsg, errMsg);
                 isInstaller = true;
             }
         }
@@ -509,8 +507,8 @@ public class Service : BackgroundService
         bool task_success = false;
         if (!exePath.Equals(""))
         {                    
-            var impl = new RunUpdater(args_new, exePath, removeFile, _logger);
-            task_success =  impl.Execute();
+            var updater = new RunUpdater(args_new, exePath, removeFile, _logger);
+            task_success = updater.Execute();
         }
         else
         {
@@ -536,8 +534,7 @@ public class Service : BackgroundService
             }
 
             // Web request setup
-            ASCIIEncoding encoding = new ASCIIEncoding();
-            byte[] bodyBytes = encoding.GetBytes(body);
+            byte[] bodyBytes = Encoding.ASCII.GetBytes(body);
             request.ContentLength = bodyBytes.Length;
             using (Stream newStream = request.GetRequestStream())
             {
@@ -549,18 +546,18 @@ public class Service : BackgroundService
                 if (HttpStatusCode.OK == response.StatusCode || HttpStatusCode.Accepted == response.StatusCode ||
                     HttpStatusCode.Created == response.StatusCode)
                 {
-                    _logger.LogInformation($"{string.Format(successMsg)}");
+                    _logger.LogInformation(successMsg);
                 }
                 else
                 {
-                    _logger.LogError($"{string.Format(failMsg)}" + $"{response.StatusCode}");
+                    _logger.LogError($"{failMsg}{response.StatusCode}");
                 }
             }
         }
         catch (Exception e)
         {
             _logger.LogError(
-                $"{string.Format(errorMsg)}{Environment.NewLine}{e}");
+                $"{errorMsg}{Environment.NewLine}{e}");
         }
     }
 

@@ -20,7 +20,7 @@ namespace GatewayWatchdog
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(Program));
         private static IHost _host;
-        private Thread _t;
+        private Thread _serviceThread;
 
         public Program()
         {
@@ -60,7 +60,6 @@ namespace GatewayWatchdog
                 })
                 .Build();
             WatchdogConfig.Initialize(_host.Services.GetRequiredService<ILogger<Program>>());
-            var version = Environment.OSVersion;
             // This replaces the process default protocol set for all later network calls with TLS
             // 1.2 alone.
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
@@ -98,9 +97,9 @@ namespace GatewayWatchdog
                 case "--foreground":
                     // Foreground mode waits on the main thread for the Service loop, so Main
                     // returns only when the loop ends.
-                    var s = _host.Services.GetRequiredService<Service>();
-                    s.StartAsync(CancellationToken.None);
-                    s.ExecuteTask.Wait();
+                    var service = _host.Services.GetRequiredService<Service>();
+                    service.StartAsync(CancellationToken.None);
+                    service.ExecuteTask.Wait();
                     break;
 
                 default:
@@ -112,18 +111,18 @@ namespace GatewayWatchdog
 
         protected override void OnStart(string[] args)
         {
-            var s = _host.Services.GetRequiredService<Service>();
-            // Service.Start runs on its own thread so OnStart returns promptly to the service
+            var service = _host.Services.GetRequiredService<Service>();
+            // Service.StartAsync runs on its own thread so OnStart returns promptly to the service
             // control manager.
-            _t = new Thread(() => s.StartAsync(CancellationToken.None));
-            _t.Start();
+            _serviceThread = new Thread(() => service.StartAsync(CancellationToken.None));
+            _serviceThread.Start();
         }
 
         protected override void OnStop()
         {
             // Signals the Service's stop token, which ends the loop at its wait between polls.
             _host.Services.GetRequiredService<Service>().StopAsync(CancellationToken.None);
-            _t.Abort();
+            _serviceThread.Abort();
         }
     }
 }
